@@ -72,7 +72,9 @@ namespace AetherSetup
             // sits at x = 596.
             var btnX = new Button { Text = "×", FlatStyle = FlatStyle.Flat, ForeColor = Color.FromArgb(190, 195, 210), BackColor = Color.Transparent, Size = new Size(34, 30), Location = new Point(Width - 44, 12), Font = new Font("Segoe UI", 12f), Cursor = Cursors.Hand };
             btnX.FlatAppearance.BorderSize = 0;
-            btnX.Click += (s, e) => Close();
+            // Like Cancel, which is disabled while the install runs, the header button does not
+            // close the form mid-install.
+            btnX.Click += (s, e) => { if (_btnClose.Enabled) Close(); };
             header.Controls.AddRange(new Control[] { title, sub, btnX });
             Controls.Add(header);
 

@@ -86,6 +86,9 @@ namespace AetherSetup.Tests
                 Find<CheckBox>(form, "Launch Aether Browser when setup finishes").Checked = false;
                 var install = Find<Button>(form, "Install Latest");
                 install.PerformClick();
+                // The header's close button must not close the form while the install runs.
+                form.Controls.OfType<Panel>().Single().Controls.OfType<Button>().Single().PerformClick();
+                Assert.False(closed);
 
                 var clock = Stopwatch.StartNew();
                 while (install.Text != "Finish" && clock.Elapsed < TimeSpan.FromMinutes(1)) await Task.Delay(50);
