@@ -191,10 +191,19 @@ namespace AetherSetup
             // The text boxes and checkbox are read above, on the UI thread, because the worker
             // must not touch controls. Status messages come back through BeginInvoke. The
             // IsDisposed check stops a message from being posted to a form that has already been
-            // closed.
-            var res = await Task.Run(() => _engine.InstallFromDatabase(dbDir, _latestVer, destDir, shortcuts, msg => {
-                if (!IsDisposed) BeginInvoke((Action)(() => _lblStatus.Text = msg));
-            }));
+            // closed. An exception, such as a destination that cannot be created, is shown as a
+            // failed install, so Cancel and Install are enabled again.
+            InstallResult res;
+            try
+            {
+                res = await Task.Run(() => _engine.InstallFromDatabase(dbDir, _latestVer, destDir, shortcuts, msg => {
+                    if (!IsDisposed) BeginInvoke((Action)(() => _lblStatus.Text = msg));
+                }));
+            }
+            catch (Exception ex)
+            {
+                res = new InstallResult { Error = ex.Message };
+            }
 
             _progress.Style = ProgressBarStyle.Continuous;
             _btnClose.Enabled = true;

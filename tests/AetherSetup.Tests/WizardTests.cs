@@ -79,12 +79,23 @@ namespace AetherSetup.Tests
         {
             string db = TestDb.Create(new[] { "1.1.0" });
             string dir = Path.Combine(TestDb.NewFolder(), "Aether");
+            // A destination that cannot be created throws in the engine. The wizard shows the
+            // error and can close or install again.
+            string blocked = Path.Combine(TestDb.NewFolder(), "file");
+            File.WriteAllText(blocked, "");
             bool closed = false;
-            RunWizard(db, dir, async form =>
+            RunWizard(db, Path.Combine(blocked, "Aether"), async form =>
             {
                 form.FormClosed += (s, e) => closed = true;
                 Find<CheckBox>(form, "Launch Aether Browser when setup finishes").Checked = false;
                 var install = Find<Button>(form, "Install Latest");
+                install.PerformClick();
+                var failing = Stopwatch.StartNew();
+                while (!install.Enabled && failing.Elapsed < TimeSpan.FromSeconds(30)) await Task.Delay(50);
+                Assert.True(Find<Button>(form, "Cancel").Enabled);
+                Assert.StartsWith("Error: ", form.Controls.OfType<Label>().Last().Text);
+
+                Find<TextBox>(form, Path.Combine(blocked, "Aether")).Text = dir;
                 install.PerformClick();
                 // The header's close button must not close the form while the install runs.
                 form.Controls.OfType<Panel>().Single().Controls.OfType<Button>().Single().PerformClick();
