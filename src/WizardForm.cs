@@ -212,8 +212,7 @@ namespace AetherSetup
             {
                 _finished = true;
                 _installedExe = res.InstalledExe;
-                // 100 is the ProgressBar's default Maximum, so this fills the bar.
-                _progress.Value = 100;
+                _progress.Value = _progress.Maximum;
                 _lblStatus.Text = "Installed Aether Browser v" + res.Version + " (" + res.VerifiedFiles + " SHA-256 verified files).";
                 _btnInstall.Text = _chkLaunch.Checked ? "Launch Aether" : "Finish";
                 _btnInstall.Enabled = true;
